@@ -258,7 +258,7 @@ namespace GalveRio
             try
             {
                 fsInput = OpenFile(fileNameInput, FileMode.Open, FileAccess.Read);
-                fsOutput = OpenFile(fileNameOutput, FileMode.OpenOrCreate, FileAccess.Write);
+                fsOutput = OpenFile(fileNameOutput, FileMode.Create, FileAccess.Write);
                 msReturn = EncryptStream256(strKey, fsInput);
                 msReturn.WriteTo(fsOutput);
             }
@@ -281,7 +281,7 @@ namespace GalveRio
             try
             {
                 fsInput = OpenFile(fileNameInput, FileMode.Open, FileAccess.Read);
-                fsOutput = OpenFile(fileNameOutput, FileMode.OpenOrCreate, FileAccess.Write);
+                fsOutput = OpenFile(fileNameOutput, FileMode.Create, FileAccess.Write);
                 msReturn = DecryptStream256(strKey, fsInput);
                 msReturn.WriteTo(fsOutput);
             }

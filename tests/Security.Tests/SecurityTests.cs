@@ -58,6 +58,21 @@ namespace GalveRio
         }
 
         [Fact]
+        public void WritingIntoLongerExistingFile_LeavesOnlyNewContent()
+        {
+            File.WriteAllText(PathOf("long.txt"), new String('a', 500));
+            File.WriteAllText(PathOf("short.txt"), "short");
+            File.WriteAllText(PathOf("back.txt"), new String('z', 100));
+
+            security.EncryptFile256(Key, PathOf("long.txt"), PathOf("out.bin"));
+            security.EncryptFile256(Key, PathOf("short.txt"), PathOf("out.bin"));
+            security.DecryptFile256(Key, PathOf("out.bin"), PathOf("back.txt"));
+
+            Assert.Equal(security.EncryptFile256(Key, PathOf("short.txt")), File.ReadAllBytes(PathOf("out.bin")));
+            Assert.Equal("short", File.ReadAllText(PathOf("back.txt")));
+        }
+
+        [Fact]
         public void DecryptByteArray256_GivesEncryptedBytesBack()
         {
             Byte[] bytes = new Byte[2100];
