@@ -30,7 +30,11 @@ namespace GalveRio
                 strKey = strKey.Trim().ToUpper();
                 strKey = strKey + SEED_KEY_BASE;
                 strKey = strKey.Substring(0, 24);
-                return objUTF8Encod.GetBytes(strKey);
+                var keyBytes = objUTF8Encod.GetBytes(strKey);
+                // Non-ASCII letters make more than 24 bytes: keep the first 24, but leave a key of
+                // exactly 32 bytes as it is, since AES takes that size and data may be encrypted with it.
+                if (keyBytes.Length != 32) Array.Resize(ref keyBytes, 24);
+                return keyBytes;
             }
             catch (Exception exc)
             {
@@ -47,7 +51,9 @@ namespace GalveRio
                 strKey = strKey.Trim().ToUpper();
                 strKey = strKey.PadRight(8, ' ');
                 strKey = strKey.Substring(0, 8);
-                return objUTF8Encod.GetBytes(strKey);
+                var keyBytes = objUTF8Encod.GetBytes(strKey);
+                Array.Resize(ref keyBytes, 8);
+                return keyBytes;
             }
             catch (Exception exc)
             {

@@ -31,6 +31,7 @@ namespace GalveRio
             Assert.NotEqual(Text, cipherText);
             Assert.NotEmpty(Convert.FromBase64String(cipherText));
             Assert.Equal(Text, security.Decrypt256(Key, cipherText));
+            Assert.Equal(Text, security.Decrypt256("pässwörd", security.Encrypt256("pässwörd", Text)));
         }
 
         [Fact]
@@ -42,6 +43,7 @@ namespace GalveRio
             Assert.Equal(Text, security.Decrypt(Key, cipherText));
             Assert.Equal(cipherText, security.Encrypt64(Key, Text));
             Assert.Equal(Text, security.Decrypt64(Key, cipherText));
+            Assert.Equal(Text, security.Decrypt("pässwörd", security.Encrypt("pässwörd", Text)));
         }
 
         [Fact]
@@ -113,6 +115,7 @@ namespace GalveRio
             Assert.NotEqual(security.Encrypt256(Key24, Text), security.Encrypt256("ABCDEFGHIJKLMNOPQRSTUVWY", Text));
             Assert.Equal(security.Encrypt("ABCDEFGH", Text), security.Encrypt("ABCDEFGHIJ", Text));
             Assert.NotEqual(security.Encrypt("ABCDEFGH", Text), security.Encrypt("ABCDEFGX", Text));
+            Assert.Equal("Brv5lm3ioEVQQ1NyGbU8KQ==", security.Encrypt256("ÄÖÜÄÖÜÄÖ", "some text"));
         }
 
         [Fact]
