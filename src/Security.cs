@@ -23,14 +23,14 @@ namespace GalveRio
 
         private Byte[] GetByteKeys256(String strKey)
         {
-            var objUTF8Encod = (UTF8Encoding) null;
+            var objUtf8 = (UTF8Encoding) null;
             try
             {
-                objUTF8Encod = new UTF8Encoding();
+                objUtf8 = new UTF8Encoding();
                 strKey = strKey.Trim().ToUpper();
                 strKey = strKey + SEED_KEY_BASE;
                 strKey = strKey.Substring(0, 24);
-                var keyBytes = objUTF8Encod.GetBytes(strKey);
+                var keyBytes = objUtf8.GetBytes(strKey);
                 // Non-ASCII letters make more than 24 bytes: keep the first 24, but leave a key of
                 // exactly 32 bytes as it is, since AES takes that size and data may be encrypted with it.
                 if (keyBytes.Length != 32) Array.Resize(ref keyBytes, 24);
@@ -44,14 +44,14 @@ namespace GalveRio
 
         private Byte[] GetByteKeys64(String strKey)
         {
-            var objUTF8Encod = (UTF8Encoding) null;
+            var objUtf8 = (UTF8Encoding) null;
             try
             {
-                objUTF8Encod = new UTF8Encoding();
+                objUtf8 = new UTF8Encoding();
                 strKey = strKey.Trim().ToUpper();
                 strKey = strKey.PadRight(8, ' ');
                 strKey = strKey.Substring(0, 8);
-                var keyBytes = objUTF8Encod.GetBytes(strKey);
+                var keyBytes = objUtf8.GetBytes(strKey);
                 Array.Resize(ref keyBytes, 8);
                 return keyBytes;
             }
@@ -125,17 +125,17 @@ namespace GalveRio
         public String Encrypt256(String strKey, String strString)
         {
             var objUtf8 = (UTF8Encoding) null;
-            var dePKeys = new Byte[32];
+            var aesKeys = new Byte[32];
             Byte[] sBytes;
             var mStream = (MemoryStream) null;
             try
             {
-                dePKeys = GetByteKeys256(strKey);
+                aesKeys = GetByteKeys256(strKey);
                 objUtf8 = new UTF8Encoding();
                 sBytes = objUtf8.GetBytes(strString);
                 mStream = new MemoryStream();
                 SymmetricAlgorithm objAe = new RijndaelManaged();
-                var cStream = new CryptoStream(mStream, objAe.CreateEncryptor(dePKeys, VECTOR_IV_256),
+                var cStream = new CryptoStream(mStream, objAe.CreateEncryptor(aesKeys, VECTOR_IV_256),
                     CryptoStreamMode.Write);
 
                 cStream.Write(sBytes, 0, sBytes.Length);
@@ -151,17 +151,17 @@ namespace GalveRio
         public String Decrypt256(String strKey, String strString)
         {
             var objUtf8 = (UTF8Encoding) null;
-            var dePKeys = new Byte[32];
+            var aesKeys = new Byte[32];
             Byte[] sBytes;
             var mStream = (MemoryStream) null;
             try
             {
-                dePKeys = GetByteKeys256(strKey);
+                aesKeys = GetByteKeys256(strKey);
                 objUtf8 = new UTF8Encoding();
                 sBytes = Convert.FromBase64String(strString);
                 mStream = new MemoryStream();
                 SymmetricAlgorithm objAe = new RijndaelManaged();
-                var cStream = new CryptoStream(mStream, objAe.CreateDecryptor(dePKeys, VECTOR_IV_256),
+                var cStream = new CryptoStream(mStream, objAe.CreateDecryptor(aesKeys, VECTOR_IV_256),
                     CryptoStreamMode.Write);
 
                 cStream.Write(sBytes, 0, sBytes.Length);
@@ -176,17 +176,17 @@ namespace GalveRio
 
         internal MemoryStream EncryptStream256(String strKey, Stream inputStream)
         {
-            var dePKeys = new Byte[32];
+            var aesKeys = new Byte[32];
             SymmetricAlgorithm objAe;
             var cStream = (CryptoStream) null;
             var mStream = (MemoryStream) null;
             var buffer = new Byte[1000];
             try
             {
-                dePKeys = GetByteKeys256(strKey);
+                aesKeys = GetByteKeys256(strKey);
                 mStream = new MemoryStream();
                 objAe = new RijndaelManaged();
-                cStream = new CryptoStream(mStream, objAe.CreateEncryptor(dePKeys, VECTOR_IV_256), CryptoStreamMode.Write);
+                cStream = new CryptoStream(mStream, objAe.CreateEncryptor(aesKeys, VECTOR_IV_256), CryptoStreamMode.Write);
                 inputStream.Position = 0;
                 int bytesRead;
                 while ((bytesRead = inputStream.Read(buffer, 0, 1000)) > 0)
@@ -208,15 +208,15 @@ namespace GalveRio
             SymmetricAlgorithm objAe;
             var cStream = (CryptoStream) null;
             var mStream = (MemoryStream) null;
-            Byte[] dePKeys;
+            Byte[] aesKeys;
 
             var buffer = new Byte[1000];
             try
             {
-                dePKeys = GetByteKeys256(strKey);
+                aesKeys = GetByteKeys256(strKey);
                 mStream = new MemoryStream();
                 objAe = new RijndaelManaged();
-                cStream = new CryptoStream(mStream, objAe.CreateDecryptor(dePKeys, VECTOR_IV_256), CryptoStreamMode.Write);
+                cStream = new CryptoStream(mStream, objAe.CreateDecryptor(aesKeys, VECTOR_IV_256), CryptoStreamMode.Write);
                 inputStream.Position = 0;
 
                 int bytesRead;
@@ -304,7 +304,7 @@ namespace GalveRio
 
         public Byte[] EncryptByteArray256(String strKey, Byte[] inputArray)
         {
-            Byte[] dePKeys = null;
+            Byte[] aesKeys = null;
             var mStream = (MemoryStream) null;
             Byte[] buffer = null;
             int bytesRead = 0;
@@ -315,10 +315,10 @@ namespace GalveRio
             try
             {
                 buffer = new Byte[1000];
-                dePKeys = GetByteKeys256(strKey);
+                aesKeys = GetByteKeys256(strKey);
                 mStream = new MemoryStream();
                 objAe = new RijndaelManaged();
-                cStream = new CryptoStream(mStream, objAe.CreateEncryptor(dePKeys, VECTOR_IV_256),
+                cStream = new CryptoStream(mStream, objAe.CreateEncryptor(aesKeys, VECTOR_IV_256),
                     CryptoStreamMode.Write);
 
                 msIn.Position = 0;
@@ -336,7 +336,7 @@ namespace GalveRio
             }
             finally
             {
-                dePKeys = null;
+                aesKeys = null;
                 objAe = null;
                 cStream = null;
                 buffer = null;
@@ -345,7 +345,7 @@ namespace GalveRio
 
         public Byte[] DecryptByteArray256(String strKey, Byte[] inputArray)
         {
-            Byte[] dePKeys = null;
+            Byte[] aesKeys = null;
             Byte[] buffer = null;
             int bytesRead = 0;
             var cStream = (CryptoStream) null;
@@ -355,10 +355,10 @@ namespace GalveRio
             try
             {
                 buffer = new Byte[inputArray.Length];
-                dePKeys = GetByteKeys256(strKey);
+                aesKeys = GetByteKeys256(strKey);
                 mStream = new MemoryStream();
                 objAe = new RijndaelManaged();
-                cStream = new CryptoStream(mStream, objAe.CreateDecryptor(dePKeys, VECTOR_IV_256),
+                cStream = new CryptoStream(mStream, objAe.CreateDecryptor(aesKeys, VECTOR_IV_256),
                     CryptoStreamMode.Write);
 
                 msIn.Position = 0;
@@ -378,7 +378,7 @@ namespace GalveRio
             {
                 objAe = null;
                 cStream = null;
-                dePKeys = null;
+                aesKeys = null;
                 buffer = null;
             }
         }
