@@ -125,7 +125,7 @@ namespace GalveRio
         public String Encrypt256(String strKey, String strString)
         {
             var objUtf8 = (UTF8Encoding) null;
-            var aesKeys = new Byte[32];
+            Byte[] aesKeys;
             Byte[] sBytes;
             var mStream = (MemoryStream) null;
             try
@@ -151,7 +151,7 @@ namespace GalveRio
         public String Decrypt256(String strKey, String strString)
         {
             var objUtf8 = (UTF8Encoding) null;
-            var aesKeys = new Byte[32];
+            Byte[] aesKeys;
             Byte[] sBytes;
             var mStream = (MemoryStream) null;
             try
@@ -176,7 +176,7 @@ namespace GalveRio
 
         internal MemoryStream EncryptStream256(String strKey, Stream inputStream)
         {
-            var aesKeys = new Byte[32];
+            Byte[] aesKeys;
             SymmetricAlgorithm objAe;
             var cStream = (CryptoStream) null;
             var mStream = (MemoryStream) null;
